@@ -32,16 +32,16 @@ namespace UnityEngine
             if (target is GameObject go)
             {
                 foreach (Transform child in go.transform.children.ToArray()) Destroy(child.gameObject);
-                go.destroyed = true;
-                foreach (Component c in go.components.ToArray()) Destroy(c);
+                foreach (Behaviour b in go.components.OfType<Behaviour>().Where(b => b.awoken).ToArray()) Engine.Send(b, "OnDestroy");
+                foreach (Component c in go.components) c.destroyed = true;
                 go.transform.SetParent(null);
                 Engine.scene.Remove(go);
             }
             else if (target is Component c)
             {
-                if (c is Transform && !c.gameObject.destroyed) return;
-                c.gameObject.components.Remove(c);
+                if (c is Transform) return;
                 if (c is Behaviour b && b.awoken) Engine.Send(b, "OnDestroy");
+                c.gameObject.components.Remove(c);
             }
             target.destroyed = true;
         }
