@@ -20,7 +20,7 @@ namespace BepInEx
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
-        [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
+        [Flags] public enum DependencyFlags { HardDependency = 1 }
         public readonly string DependencyGUID;
         public readonly DependencyFlags Flags;
         public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
@@ -30,7 +30,6 @@ namespace BepInEx
     {
         public BepInPlugin Metadata;
         public string Location;
-        public BaseUnityPlugin Instance;
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour
@@ -52,7 +51,6 @@ namespace BepInEx.Logging
         readonly string source;
         public ManualLogSource(string source) => this.source = source;
         public void LogInfo(object data) => Log("Info   ", data);
-        public void LogWarning(object data) => Log("Warning", data);
         public void LogError(object data) => Log("Error  ", data);
         void Log(string level, object data) => Console.WriteLine($"[{level}:{source,10}] {data}");
     }
@@ -100,7 +98,7 @@ namespace BepInEx.Bootstrap
                 try
                 {
                     loading = next.info;
-                    next.info.Instance = (BaseUnityPlugin)new GameObject(next.info.Metadata.Name).AddComponent(next.type);
+                    new GameObject(next.info.Metadata.Name).AddComponent(next.type);
                     loaded[next.info.Metadata.GUID] = next.info;
                 }
                 catch (TargetInvocationException e)

@@ -115,7 +115,6 @@ namespace UnityEngine
             components.Add(transform);
         }
 
-        public GameObject gameObject => this;
         public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
         public void SetActive(bool value) => activeSelf = value;
 
@@ -236,9 +235,7 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Console.WriteLine("[Info   : Unity Log] " + message);
         public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
-        public static void LogError(object message) => Console.WriteLine("[Error  : Unity Log] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Error  : Unity Log] " + e.GetType().FullName + ": " + e.Message);
     }
 

@@ -98,7 +98,6 @@ namespace UnityEngine
     {
         readonly float[] m;
         Matrix4x4(float[] values) => m = values;
-        public float this[int row, int column] => m[row * 4 + column];
         public static Matrix4x4 identity => Scale(Vector3.one);
 
         public static Matrix4x4 Scale(Vector3 s) => new Matrix4x4(new[] { s.x, 0, 0, 0, 0, s.y, 0, 0, 0, 0, s.z, 0, 0, 0, 0, 1f });
@@ -168,7 +167,6 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
         public Vector3 max => center + extents;
         public void Encapsulate(Vector3 point) => SetMinMax(Vector3.Min(min, point), Vector3.Max(max, point));

@@ -44,7 +44,6 @@ namespace UnityEngine
         public bool HasProperty(string property) => properties.ContainsKey(property);
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public void DisableKeyword(string keyword) => keywords.Remove(keyword);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
 
     public struct BoneWeight
@@ -108,9 +107,7 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public class Collider : Component { }
-
-    public class CharacterController : Collider
+    public class CharacterController : Component
     {
         public Vector3 center;
         public float height = 2f, radius = 0.5f;

@@ -13,8 +13,6 @@ namespace UnityEngine
         public Vector3 localScale = Vector3.one;
 
         public Transform parent { get => parent_; set => SetParent(value); }
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
         public Quaternion localRotation { get => local; set => local = value.normalized; }
 
         public void SetParent(Transform newParent, bool worldPositionStays = true)

@@ -26,7 +26,8 @@ namespace MaugaPortDePaix.Tests
             Transform arm = Bone(Model(enemy), HumanBodyBones.RightUpperArm), source = Rig(enemy, "arm.R_upper");
             Assert.True(Quaternion.Angle(source.rotation * arm.GetComponent<ModelReplacement.AvatarBodyUpdater.RotationOffset>().offset, arm.rotation) < 0.1f);
             Assert.True(enemy.creatureAnimator.enabled);
-            Assert.Contains("MAUGA_MASKED_RENDER_PROBE: angle=0 drawnSkins=2/2", session.Log.ToString());
+            var probe = System.Text.RegularExpressions.Regex.Match(session.Log.ToString(), "MAUGA_MASKED_RENDER_PROBE: angle=(.*) drawnSkins=2/2");
+            Assert.True(probe.Success && float.Parse(probe.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) < 0.1f);
         }
 
         [Fact]

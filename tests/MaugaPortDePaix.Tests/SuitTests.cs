@@ -2,6 +2,7 @@ using System.Linq;
 using GameNetcodeStuff;
 using ModelReplacement;
 using UnityEngine;
+using UnityEngine.Rendering;
 using Xunit;
 using static MaugaPortDePaix.Tests.Session;
 
@@ -19,6 +20,9 @@ namespace MaugaPortDePaix.Tests
             PlayerControllerB player = session.Player(Mauga);
             Vector3 billboardAtFirst = new Vector3(0, 2.1f, 0);
             GameObject model = Body<PortBody>(player).replacementModel;
+            // The lighting pass keeps the first-person view model from casting a shadow.
+            Assert.All(Body<PortBody>(player).replacementViewModel.GetComponentsInChildren<Renderer>(true), r => Assert.Equal(ShadowCastingMode.Off, r.shadowCastingMode));
+            Assert.All(model.GetComponentsInChildren<Renderer>(true), r => Assert.Equal(ShadowCastingMode.On, r.shadowCastingMode));
             Assert.Equal(1.1169372f, model.transform.localScale.y);
             SkinnedMeshRenderer eyes = model.GetComponentsInChildren<SkinnedMeshRenderer>().Single(s => s.name == "Eyes");
             Assert.Equal("Mauga Port Eyes", eyes.sharedMaterial.name);
@@ -36,6 +40,27 @@ namespace MaugaPortDePaix.Tests
             Assert.True(model == null && tuned == null);
             Near(billboardAtFirst, player.usernameBillboard.localPosition);
             Assert.True(player.thisPlayerModel.enabled);
+        }
+
+        [Fact]
+        public void ForearmTakesHalfTheHandsTwistAndTheThumbMiddleHalfTheTipsTurn()
+        {
+            using var session = new Session();
+            PlayerControllerB player = session.Player(Mauga, false);
+            GameObject model = Body<PortBody>(player).replacementModel;
+            Transform hand = Rig(player, "hand.L"), lower = Rig(player, "arm.L_lower"), tip = Rig(player, "finger1.L.001");
+            Transform modelHand = Bone(model, HumanBodyBones.LeftHand), modelLower = Bone(model, HumanBodyBones.LeftLowerArm);
+            Transform modelTip = Bone(model, HumanBodyBones.LeftThumbDistal), modelMiddle = Bone(model, HumanBodyBones.LeftThumbIntermediate);
+            hand.rotation = Quaternion.AngleAxis(60f, hand.position - lower.position) * hand.rotation;
+            Engine.RunFrames(1);
+            Quaternion Offset(Transform bone) => bone.GetComponent<ModelReplacement.AvatarBodyUpdater.RotationOffset>().offset;
+            Assert.Equal(0f, Quaternion.Angle(hand.rotation * Offset(modelHand), modelHand.rotation), 1);
+            Assert.Equal(30f, Quaternion.Angle(lower.rotation * Offset(modelLower), modelLower.rotation), 0);
+            Quaternion tipBefore = modelTip.rotation, middleBefore = modelMiddle.rotation, turn = Quaternion.AngleAxis(40f, Vector3.up);
+            tip.rotation = turn * tip.rotation;
+            Engine.RunFrames(1);
+            Assert.Equal(0f, Quaternion.Angle(turn * tipBefore, modelTip.rotation), 1);
+            Assert.Equal(20f, Quaternion.Angle(middleBefore, modelMiddle.rotation), 0);
         }
 
         [Fact]
