@@ -397,6 +397,9 @@ namespace MaugaPortDePaix
 
         private void OnEnable()
         {
+            // Removed first so a re-enable does not subscribe twice; OnDestroy removes the one left.
+            RenderPipelineManager.beginCameraRendering -= BeforeRendering;
+            RenderPipelineManager.endCameraRendering -= AfterRendering;
             RenderPipelineManager.beginCameraRendering += BeforeRendering;
             RenderPipelineManager.endCameraRendering += AfterRendering;
         }

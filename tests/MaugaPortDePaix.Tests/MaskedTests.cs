@@ -67,6 +67,22 @@ namespace MaugaPortDePaix.Tests
         }
 
         [Fact]
+        public void ReEnabledVisualLeavesNoRenderHandlerOnceRemoved()
+        {
+            using var session = new Session();
+            MaskedPlayerEnemy enemy = session.Masked(Mauga);
+            var visual = enemy.GetComponent<MaugaMaskedVisual>();
+            visual.enabled = false;
+            visual.enabled = true;
+            enemy.SetSuit(Green);
+            foreach (string name in new[] { "beginCameraRendering", "endCameraRendering" })
+            {
+                var handlers = (System.Delegate)typeof(UnityEngine.Rendering.RenderPipelineManager).GetField(name, System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).GetValue(null);
+                Assert.DoesNotContain(handlers?.GetInvocationList() ?? new System.Delegate[0], d => d.Target == (object)visual);
+            }
+        }
+
+        [Fact]
         public void AnimatorCullingIsSkippedOnlyForABoundVisual()
         {
             using var session = new Session();
