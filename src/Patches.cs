@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using System;
 using System.Collections.Generic;
@@ -12,9 +11,7 @@ using ModelReplacement.Scripts.Player;
 using ModelReplacement.Monobehaviors;
 using UnityEngine;
 using UnityEngine.Rendering;
-using System.Linq;
 using GameNetcodeStuff;
-using Random = UnityEngine.Random;
 
 namespace MaugaPortDePaix
 {

@@ -238,7 +238,4 @@ namespace UnityEngine
         public static void LogWarning(object message) => Console.WriteLine("[Warning: Unity Log] " + message);
         public static void LogException(Exception e) => Console.WriteLine("[Error  : Unity Log] " + e.GetType().FullName + ": " + e.Message);
     }
-
-    /// <summary>Named by the plugin's usings; nothing calls it.</summary>
-    public static class Random { }
 }
