@@ -64,10 +64,10 @@ namespace MaugaPortDePaix
             }
             // spine.002 and spine.003 are bound even when modelToAvatarBone lacks them; spine.003
             // uses UpperChest only when a humanoid source has one, else Chest.
-            var names2 = new List<string>(modelToAvatarBone.Keys);
-            names2.Add("spine.002");
-            names2.Add("spine.003");
-            foreach (var name in names2)
+            var boneNames = new List<string>(modelToAvatarBone.Keys);
+            boneNames.Add("spine.002");
+            boneNames.Add("spine.003");
+            foreach (var name in boneNames)
             {
                 Transform target = GetAvatarTransformFromBoneName(name);
                 if (target == null) continue;
@@ -79,21 +79,21 @@ namespace MaugaPortDePaix
                 else if (!modelToAvatarBone.TryGetValue(name, out bone)) continue;
                 // Humanoid lookup comes first; a non-humanoid source or an unresolved bone falls
                 // back to the name map, and the bone is skipped if both fail.
-                Transform source2 = sourceAnimator.isHuman ? sourceAnimator.GetBoneTransform(bone) : null;
-                if (source2 == null && !names.TryGetValue(Normalize(name), out source2)) continue;
+                Transform sourceBone = sourceAnimator.isHuman ? sourceAnimator.GetBoneTransform(bone) : null;
+                if (sourceBone == null && !names.TryGetValue(Normalize(name), out sourceBone)) continue;
                 var offset = target.GetComponent<RotationOffset>();
                 links.Add(new Link {
-                    Source = source2, Target = target,
+                    Source = sourceBone, Target = target,
                     Offset = offset != null ? offset.offset : Quaternion.identity
                 });
                 if (name == "spine")
                 {
-                    sourceHips = source2;
+                    sourceHips = sourceBone;
                     targetHips = target;
                 }
                 if (name == "arm.R_upper")
                 {
-                    probeSource = source2;
+                    probeSource = sourceBone;
                     probeTarget = target;
                     probeOffset = offset != null ? offset.offset : Quaternion.identity;
                 }
@@ -279,7 +279,7 @@ namespace MaugaPortDePaix
                 if (bounds.extents.y < 0.001f) throw new Exception("Mauga bounds invalid");
                 model.transform.localScale = Plugin.OriginalScale *
                     (1.465f / bounds.extents.y) * 1.1169372f;
-                var materials = new MaterialHelper();
+                var materialHelper = new MaterialHelper();
                 // Each source material is converted once and shared by every renderer using it; a
                 // null conversion aborts the whole bind.
                 var map = new Dictionary<Material, Material>();
@@ -291,7 +291,7 @@ namespace MaugaPortDePaix
                         Material replacement;
                         if (!map.TryGetValue(materialsForRenderer[i], out replacement))
                         {
-                            replacement = materials.GetReplacementMaterial(enemy.rendererLOD0.sharedMaterial, materialsForRenderer[i]);
+                            replacement = materialHelper.GetReplacementMaterial(enemy.rendererLOD0.sharedMaterial, materialsForRenderer[i]);
                             if (replacement == null) throw new Exception("Mauga material conversion failed");
                             map.Add(materialsForRenderer[i], replacement);
                         }
@@ -496,12 +496,12 @@ namespace MaugaPortDePaix
         /// </summary>
         internal Vector3 GripOffset(bool twoHanded)
         {
-            var local = GripGeometry.Palm(CustomHandTransformRight, customRightIndex, customRightLittle) -
+            var offset = GripGeometry.Palm(CustomHandTransformRight, customRightIndex, customRightLittle) -
                     GripGeometry.Palm(rightWrist, rightIndex, rightLittle);
-            if (!twoHanded) return local;
-            local += GripGeometry.Palm(CustomHandTransformLeft, customLeftIndex, customLeftLittle) -
+            if (!twoHanded) return offset;
+            offset += GripGeometry.Palm(CustomHandTransformLeft, customLeftIndex, customLeftLittle) -
                      GripGeometry.Palm(leftWrist, leftIndex, leftLittle);
-            return local * 0.5f;
+            return offset * 0.5f;
         }
     }
 
@@ -514,8 +514,8 @@ namespace MaugaPortDePaix
             var center = transform.TransformPoint(capsule.center);
             // Half the height is never less than the radius, so a capsule shorter than its
             // diameter still ends one radius below the centre.
-            var height = Mathf.Max(capsule.height * 0.5f, capsule.radius);
-            return center.y - height * Mathf.Abs(transform.lossyScale.y);
+            var halfHeight = Mathf.Max(capsule.height * 0.5f, capsule.radius);
+            return center.y - halfHeight * Mathf.Abs(transform.lossyScale.y);
         }
 
         internal static Vector3 Palm(Transform wrist, Transform index, Transform little)
