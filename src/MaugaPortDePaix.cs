@@ -83,8 +83,8 @@ namespace MaugaPortDePaix
             Apply(animator, "RightHand", new Quaternion(0.76418f,0.64218235f,0.05502296f,0.024576146f), new Quaternion(0.13572784f,0.6610523f,-0.016803715f,-0.7377711f));
             Apply(animator, "Left Little Intermediate", new Quaternion(-0.53814787f,0.47355482f,0.6104829f,0.33682948f), new Quaternion(0.22019285f,0.6290908f,0.2238834f,0.7110817f));
 
-            // PatchAll applies every HarmonyPatch class in this assembly, meaning all four
-            // masked-enemy patches below.
+            // PatchAll applies every HarmonyPatch class in this assembly, meaning the four
+            // masked-enemy patches below and the held-item patch in Patches.cs.
             new HarmonyLib.Harmony("aj.mauga.portdepaix.masked").PatchAll(typeof(Plugin).Assembly);
             ModelReplacementAPI.RegisterSuitModelReplacement("Mauga Port de Paix", typeof(PortBody));
             Logger.LogInfo("Mauga Port de Paix normal-sized suit registered.");
